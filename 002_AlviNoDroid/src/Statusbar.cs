@@ -1,0 +1,28 @@
+using Android.App;
+using Android.Content;
+using Android.Graphics;
+using Android.OS;
+using Android.Runtime;
+using Android.Views;
+using Android.Widget;
+using Java.Lang;
+using AlviNo.Droid;
+
+namespace AlviNo.Droid
+{
+    public class Statusbar : IStatusBarPlatformSpecific
+    {
+        public Statusbar() { }
+
+        public void SetStatusBarColor()
+        {
+
+            int sdkInt = (int)Build.VERSION.SdkInt;
+            if (sdkInt >= 21)
+            {
+                Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.Window.SetStatusBarColor(Android.Graphics.Color.ParseColor("#041383"));
+                Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.Window.SetNavigationBarColor(Android.Graphics.Color.ParseColor("#000000"));
+            }
+        }
+    }
+}
