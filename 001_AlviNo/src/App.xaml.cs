@@ -1,8 +1,8 @@
 using AlviNo.Classes;
-using AlviNo.Pages;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
+using Application = Xamarin.Forms.Application;
 
 namespace AlviNo
 {
@@ -13,7 +13,7 @@ namespace AlviNo
             InitializeComponent();
             // Android only: the window resizes when the keyboard opens, so focused inputs stay
             // visible instead of being covered.
-            Application.Current.On<Xamarin.Forms.PlatformConfiguration.Android>().SetWindowSoftInputModeAdjust(WindowSoftInputModeAdjust.Resize);
+            Application.Current.On<Xamarin.Forms.PlatformConfiguration.Android>().UseWindowSoftInputModeAdjust(WindowSoftInputModeAdjust.Resize);
 
             Plugin.Media.CrossMedia.Current.Initialize();
 

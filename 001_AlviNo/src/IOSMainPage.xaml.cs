@@ -43,6 +43,8 @@ namespace AlviNo
         public IOSMainPage()
         {
             InitializeComponent();
+
+            Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
             webViewElement.IsVisible = false;
             Title = "Syvanor";
 
@@ -333,6 +335,8 @@ namespace AlviNo
                 ex.ToString();
             }
         }
+
+        private Task<bool> RequestCameraAndGalleryPermissions() => MainPage.RequestCameraAndGalleryPermissions();
 
         private async Task<bool> RequestStoragePermissionAsync()
         {

@@ -20,7 +20,6 @@ using System.Net;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
 using System.Threading;
-using Plugin.Permissions;
 using Plugin.Fingerprint;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
@@ -365,7 +364,7 @@ namespace AlviNo
                         else if (Device.RuntimePlatform == "Android")
                         {
                             string sCommand = "WebApp.setMobileAppVersion('" + currentVersionString + "');";
-                            await this.webViewElement.EvaluateJavaScriptAsync(sCommand);
+                            _ = this.webViewElement.EvaluateJavaScriptAsync(sCommand);
                         }
                         currentVersionString = "";
                     }
@@ -931,7 +930,7 @@ namespace AlviNo
                 return ms.ToArray();
             }
         }
-        private async Task<bool> RequestCameraAndGalleryPermissions()
+        internal static async Task<bool> RequestCameraAndGalleryPermissions()
         {
             var status = await Permissions.CheckStatusAsync<Permissions.Camera>();
             if (status != PermissionStatus.Granted)

@@ -8,6 +8,8 @@ using Android.Widget;
 using Java.Lang;
 using AlviNo.Droid;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Statusbar))]
+
 namespace AlviNo.Droid
 {
     public class Statusbar : IStatusBarPlatformSpecific

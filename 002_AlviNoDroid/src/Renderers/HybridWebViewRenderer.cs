@@ -17,6 +17,9 @@ using Xamarin.Forms.Platform.Android;
 using Uri = System.Uri;
 using AlviNo.Controls;
 using Application = Android.App.Application;
+using AlviNo.Classes;
+
+[assembly: ExportRenderer(typeof(HybridWebView), typeof(AlviNo.Droid.Renderers.HybridWebViewRenderer))]
 
 namespace AlviNo.Droid.Renderers
 {
@@ -52,6 +55,10 @@ namespace AlviNo.Droid.Renderers
                 Control.SetWebViewClient(new JavascriptWebViewClient(this, $"javascript: {jsMethod}"));
                 Control.AddJavascriptInterface(new JsBridge(this), "jsBridge");
                 Control.LoadUrl($"{((HybridWebView)Element).Uri}");
+                if (ChangeMe.HasRefresh)
+                {
+                    Control.SetOnTouchListener(new MyOnTouchListener((HybridWebView)Element));
+                }
             }
             if (Control != null)
             {
