@@ -180,10 +180,14 @@ namespace StandIn
             switch (words[0])
             {
                 case "js":
-                    Web(page)?.Run(rest);
-                    break;
                 case "link":
-                    Web(page)?.Load(rest);
+                    var web = Web(page);
+                    if (web == null)
+                        Out("error no web view on the screen");
+                    else if (words[0] == "js")
+                        web.Run(rest);
+                    else
+                        web.Load(rest);
                     break;
                 case "back":
                     BackPressed?.Invoke();

@@ -182,6 +182,7 @@ namespace AlviNo.Tests
             device.WaitFor("? What does the camera see");
             device.Send(@"a'b\c");
             device.WaitFor(@"js> WebApp.checkBetslipCode('a\'b\\c')");
+            device.Settle();
             Assert.IsType<MainPage>(device.OnMain(StandIn.Phone.Screen));
             device.Site("scanBetslipCode", "");
             device.WaitFor("? Allow the app the StorageWrite permission");

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using AlviNo.Controls;
 using Xamarin.Forms;
 using Xunit;
@@ -72,6 +73,7 @@ namespace AlviNo.Tests
             device.WaitFor("? What does the camera see");
             device.Send("a\"b");
             device.WaitFor("js> WebApp.checkBetslipCode(\"a\\u0022b\")");
+            device.Settle();
             device.Site("setAutoSleepMode", "false");
             device.WaitFor("window IdleTimerDisabled on");
             device.Site("shareBet", "{\"title\":\"T\",\"text\":\"x\",\"url\":\"/b/1\"}");
@@ -110,17 +112,17 @@ namespace AlviNo.Tests
         }
 
         [Fact]
-        public void H3_IOSMainPage_OpensWhatsAppViberAndOtherApps()
+        public async Task H3_IOSMainPage_OpensWhatsAppViberAndOtherApps()
         {
             string apps = Path.Combine(Directory.CreateTempSubdirectory().FullName, "apps.txt");
             File.WriteAllLines(apps, new[] { "com.viber.voip|Viber|viber", "net.whatsapp|WhatsApp|whatsapp" });
             using var device = Boot("APPS", apps);
             var page = (IOSMainPage)device.OnMain(StandIn.Phone.Screen);
-            Assert.True(device.OnMain(() => page.OpenWhatsApp("357")).Result);
+            Assert.True(await device.OnMain(() => page.OpenWhatsApp("357")));
             device.WaitFor("start whatsapp://send?phone=357&text=Hello! I'm calling regarding 357. net.whatsapp");
             device.OnMain(() => page.OpenViber("123"));
             device.WaitFor("start viber://add?number=123 com.viber.voip");
-            Assert.False(device.OnMain(() => page.OpenAppOld("skype:x")).Result);
+            Assert.False(await device.OnMain(() => page.OpenAppOld("skype:x")));
         }
 
         [Fact]

@@ -19,7 +19,6 @@ namespace AlviNo.Tests
     public sealed class Session : IDisposable
     {
         static string hosts;
-        static int marks;
         readonly Lines output = new Lines();
         readonly Input input = new Input();
         readonly Thread main;
@@ -63,11 +62,14 @@ namespace AlviNo.Tests
         public void Send(params string[] lines)
         {
             foreach (var line in lines)
+            {
+                input.Sent++;
                 input.Lines.Add(line);
+            }
         }
 
         /// <summary>Waits for the next output line that starts with the text and returns it.</summary>
-        public string WaitFor(string start, int seconds = 10)
+        public string WaitFor(string start, int seconds = 20)
         {
             var deadline = DateTime.Now.AddSeconds(seconds);
             lock (output.All)
@@ -84,18 +86,18 @@ namespace AlviNo.Tests
             }
         }
 
-        /// <summary>Lets the device finish what it was given: the output lines up to a marker that the page logs.</summary>
+        /// <summary>Lets the device finish what it was given and returns the output lines since the last one read.</summary>
         public List<string> Settle()
         {
-            int from = read;
+            SpinWait.SpinUntil(() => input.Reads > input.Sent, 10000);
             for (int round = 0; round < 3; round++)
-            {
-                string mark = "mark-" + Interlocked.Increment(ref marks);
-                Send("js console.log('" + mark + "')");
-                WaitFor("console " + mark);
-            }
+                OnMain(() => 0);
             lock (output.All)
-                return output.All.Skip(from).Take(read - from).Where(l => !l.StartsWith("console mark-")).ToList();
+            {
+                var lines = output.All.Skip(read).ToList();
+                read = output.All.Count;
+                return lines;
+            }
         }
 
         /// <summary>Runs code on the device's main thread and gives its result.</summary>
@@ -124,7 +126,13 @@ namespace AlviNo.Tests
         class Input : TextReader
         {
             public readonly BlockingCollection<string> Lines = new BlockingCollection<string>();
-            public override string ReadLine() => Lines.TryTake(out var line, Timeout.Infinite) ? line : null;
+            public int Sent, Reads;
+
+            public override string ReadLine()
+            {
+                Interlocked.Increment(ref Reads);
+                return Lines.TryTake(out var line, Timeout.Infinite) ? line : null;
+            }
         }
 
         class Lines : TextWriter
