@@ -153,15 +153,9 @@ namespace Xamarin.Forms.Platform.Android
 
 namespace Xamarin.Forms.Platform.iOS
 {
-    public class ElementChangedEventArgs<TElement> : EventArgs where TElement : Element
+    public class ElementChangedEventArgs<TElement> : Xamarin.Forms.Platform.Android.ElementChangedEventArgs<TElement> where TElement : Element
     {
-        public ElementChangedEventArgs(TElement oldElement, TElement newElement)
-        {
-            OldElement = oldElement;
-            NewElement = newElement;
-        }
-        public TElement OldElement { get; }
-        public TElement NewElement { get; }
+        public ElementChangedEventArgs(TElement oldElement, TElement newElement) : base(oldElement, newElement) { }
     }
 
     public class FormsApplicationDelegate : UIKit.UIApplicationDelegate
@@ -169,7 +163,7 @@ namespace Xamarin.Forms.Platform.iOS
         protected void LoadApplication(Xamarin.Forms.Application application) => Phone.Start(application);
     }
 
-    public class ViewRenderer<TView, TNativeView> : UIKit.UIView, IRenderer, IDisposable
+    public class ViewRenderer<TView, TNativeView> : UIKit.UIView, IRenderer
         where TView : View where TNativeView : UIKit.UIView
     {
         public TView Element { get; private set; }
@@ -191,9 +185,9 @@ namespace Xamarin.Forms.Platform.iOS
         protected virtual void OnElementChanged(ElementChangedEventArgs<TView> e) { }
         protected virtual void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e) { }
 
-        public void Dispose()
+        protected override void Dispose(bool disposing)
         {
-            if (Element != null)
+            if (disposing && Element != null)
                 SetElement(null);
         }
     }

@@ -44,6 +44,7 @@ namespace StandIn
         public static bool HasCamera, HasFingerprint;
         public static List<InstalledApp> Apps;
         public static Dictionary<string, string> Hosts;
+        /// <summary>The Android activity that Forms.Init was given (renderers take it); none on iOS.</summary>
         public static object Context;
         public static Action BackPressed;
         public static event Action Booting;
@@ -275,9 +276,7 @@ namespace StandIn
                 Type type = Registrar.Registered.GetHandlerTypeForObject(view);
                 if (type == null || !typeof(IRenderer).IsAssignableFrom(type))
                     continue;
-                var renderer = (IRenderer)(type.GetConstructor(new[] { Context?.GetType() ?? typeof(object) }) != null
-                    ? Activator.CreateInstance(type, Context)
-                    : Activator.CreateInstance(type));
+                var renderer = (IRenderer)(Context != null ? Activator.CreateInstance(type, Context) : Activator.CreateInstance(type));
                 renderers[view] = renderer;
                 renderer.SetElement(view);
             }

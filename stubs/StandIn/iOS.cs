@@ -16,7 +16,8 @@ namespace Foundation
 
     public class NSObject : IDisposable
     {
-        public void Dispose() { }
+        public void Dispose() => Dispose(true);
+        protected virtual void Dispose(bool disposing) { }
     }
 
     public class NSString : NSObject

@@ -120,7 +120,7 @@ namespace AlviNo.Tests
             var page = (IOSMainPage)device.OnMain(StandIn.Phone.Screen);
             Assert.True(await device.OnMain(() => page.OpenWhatsApp("357")));
             device.WaitFor("start whatsapp://send?phone=357&text=Hello! I'm calling regarding 357. net.whatsapp");
-            device.OnMain(() => page.OpenViber("123"));
+            await device.OnMain(() => page.OpenViber("123"));
             device.WaitFor("start viber://add?number=123 com.viber.voip");
             Assert.False(await device.OnMain(() => page.OpenAppOld("skype:x")));
         }
