@@ -38,8 +38,6 @@ namespace Java.IO
         public File(string path) { AbsolutePath = path; }
         public File(File dir, string name) : this(Path.Combine(dir.AbsolutePath, name)) { }
         public string AbsolutePath { get; }
-        public bool Exists() => System.IO.File.Exists(AbsolutePath) || Directory.Exists(AbsolutePath);
-        public bool Mkdirs() => Directory.CreateDirectory(AbsolutePath).Exists;
     }
 }
 
@@ -76,14 +74,13 @@ namespace Android.Net
         readonly string value;
         Uri(string value) { this.value = value; }
         public static Uri Parse(string value) => new Uri(value);
-        public string Scheme => value.Split(':')[0];
         public override string ToString() => value;
     }
 }
 
 namespace Android.OS
 {
-    public enum BuildVersionCodes { Kitkat = 19, Lollipop = 21, M = 23, N = 24, O = 26, P = 28, Q = 29, R = 30, S = 31, Tiramisu = 33 }
+    public enum BuildVersionCodes { Kitkat = 19, Tiramisu = 33 }
 
     public static class Build
     {
@@ -145,17 +142,14 @@ namespace Android.Content
     public class Intent : Java.Lang.Object
     {
         public const string ActionView = "android.intent.action.VIEW";
-        public Intent(string action) { Action = action; }
-        public Intent(string action, Android.Net.Uri uri) : this(action) { Data = uri; }
-        public string Action { get; }
+        public Intent(string action) { }
+        public Intent(string action, Android.Net.Uri uri) { Data = uri; }
         public Android.Net.Uri Data { get; private set; }
-        public string Type { get; private set; }
         public string Package { get; private set; }
-        public ActivityFlags Flags { get; private set; }
         public Intent SetPackage(string package) { Package = package; return this; }
-        public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
-        public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
-        public Intent SetDataAndType(Android.Net.Uri data, string type) { Data = data; Type = type; return this; }
+        public Intent SetFlags(ActivityFlags flags) => this;
+        public Intent AddFlags(ActivityFlags flags) => this;
+        public Intent SetDataAndType(Android.Net.Uri data, string type) { Data = data; return this; }
     }
 
     public class Context : Java.Lang.Object
@@ -265,8 +259,6 @@ namespace Android.Webkit
         }
 
         public WebEngine Engine { get; } = new WebEngine();
-        public string Url => Engine.Url;
-        public bool CanGoBack() => Engine.CanGoBack;
         public void SetWebViewClient(WebViewClient client) { this.client = client; }
         public void SetDownloadListener(IDownloadListener listener) { downloads = listener; }
         public void AddJavascriptInterface(Java.Lang.Object obj, string name) { Engine.Interfaces[name] = obj; }

@@ -195,15 +195,9 @@ namespace Xamarin.Forms.Platform.iOS
 
 namespace Plugin.CurrentActivity
 {
-    public interface ICurrentActivity
+    public class CrossCurrentActivity
     {
-        global::Android.App.Activity Activity { get; set; }
-        void Init(global::Android.App.Activity activity, global::Android.OS.Bundle bundle);
-    }
-
-    public class CrossCurrentActivity : ICurrentActivity
-    {
-        public static ICurrentActivity Current { get; } = new CrossCurrentActivity();
+        public static CrossCurrentActivity Current { get; } = new CrossCurrentActivity();
         public global::Android.App.Activity Activity { get; set; }
         public void Init(global::Android.App.Activity activity, global::Android.OS.Bundle bundle) { Activity = activity; }
     }

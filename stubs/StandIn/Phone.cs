@@ -38,6 +38,7 @@ namespace StandIn
     public static class Phone
     {
         public static string Platform;
+        /// <summary>The head that runs: its assembly registers the renderers and DependencyService classes.</summary>
         public static Assembly Head;
         public static string Home;
         public static bool Online;
@@ -379,7 +380,7 @@ namespace StandIn
             public string RuntimePlatform => Platform;
             public void BeginInvokeOnMainThread(Action action) => Post(action);
             public Ticker CreateTicker() => new NoTicker();
-            public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
+            public Assembly[] GetAssemblies() => new[] { Head };
             public string GetHash(string input) => GetMD5Hash(input);
             public string GetMD5Hash(string input) => Convert.ToHexString(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(input)));
             public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => 14;

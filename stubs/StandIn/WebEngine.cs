@@ -22,7 +22,7 @@ namespace StandIn
         public readonly Dictionary<string, Action<string>> Handlers = new Dictionary<string, Action<string>>();
         public readonly List<string> EndScripts = new List<string>();
         public Action<string> PageStarted, PageFinished;
-        public Action<string, string> PageFailed;
+        public Action<string> PageFailed;
         public Action<string, string, long> Download;
 
         public string Url => index >= 0 ? history[index] : null;
@@ -72,7 +72,7 @@ namespace StandIn
             catch (Exception e)
             {
                 Phone.Out("error " + url + " " + e.GetBaseException().Message);
-                PageFailed?.Invoke(url, e.GetBaseException().Message);
+                PageFailed?.Invoke(url);
                 return;
             }
             if (push)

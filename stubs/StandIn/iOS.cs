@@ -31,9 +31,8 @@ namespace Foundation
 
     public class NSError : NSObject
     {
-        public NSError(long code, string description) { Code = code; LocalizedDescription = description; }
+        public NSError(long code) { Code = code; }
         public long Code { get; }
-        public string LocalizedDescription { get; }
     }
 
     public class NSUrl : NSObject
@@ -119,8 +118,7 @@ namespace WebKit
 
     public class WKScriptMessage : NSObject
     {
-        public WKScriptMessage(string name, NSObject body) { Name = name; Body = body; }
-        public string Name { get; }
+        public WKScriptMessage(NSObject body) { Body = body; }
         public NSObject Body { get; }
     }
 
@@ -139,7 +137,7 @@ namespace WebKit
 
         public void AddScriptMessageHandler(IWKScriptMessageHandler scriptMessageHandler, string name)
         {
-            Engine.Handlers[name] = body => scriptMessageHandler.DidReceiveScriptMessage(this, new WKScriptMessage(name, new NSString(body)));
+            Engine.Handlers[name] = body => scriptMessageHandler.DidReceiveScriptMessage(this, new WKScriptMessage(new NSString(body)));
         }
     }
 
@@ -162,14 +160,13 @@ namespace WebKit
             Configuration = configuration;
             Engine.PageStarted = url => NavigationDelegate?.DidStartProvisionalNavigation(this, new WKNavigation());
             Engine.PageFinished = url => NavigationDelegate?.DidFinishNavigation(this, new WKNavigation());
-            Engine.PageFailed = (url, message) =>
-                NavigationDelegate?.DidFailProvisionalNavigation(this, new WKNavigation(), new NSError(Phone.Online ? -1004 : -1009, message));
+            Engine.PageFailed = url =>
+                NavigationDelegate?.DidFailProvisionalNavigation(this, new WKNavigation(), new NSError(Phone.Online ? -1004 : -1009));
         }
 
         public WKWebViewConfiguration Configuration { get; }
         public WebEngine Engine => Configuration.UserContentController.Engine;
         public WKNavigationDelegate NavigationDelegate { get; set; }
-        public NSUrl Url => Engine.Url == null ? null : new NSUrl(Engine.Url);
 
         public WKNavigation LoadRequest(NSUrlRequest request)
         {
