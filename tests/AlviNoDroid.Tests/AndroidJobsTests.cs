@@ -23,8 +23,6 @@ namespace AlviNo.Tests
             return device;
         }
 
-        static T Find<T>(Session device, string name) where T : Element => device.OnMain(() => StandIn.Phone.Screen().FindByName<T>(name));
-
         static string Picture()
         {
             string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "pic.jpg");
@@ -41,8 +39,8 @@ namespace AlviNo.Tests
             device.WaitFor("navigationbar #000000");
             device.WaitFor(Launch);
             device.Settle();
-            Assert.False(Find<Image>(device, "imgAnim").IsVisible);
-            Assert.True(Find<HybridWebView>(device, "webViewElement").IsVisible);
+            Assert.False(device.Find<Image>("imgAnim").IsVisible);
+            Assert.True(device.Find<HybridWebView>("webViewElement").IsVisible);
         }
 
         [Fact]
@@ -213,7 +211,7 @@ namespace AlviNo.Tests
             device.WaitFor("? Take a picture");
             device.Send(picture);
             Assert.Matches(@"^js> WebApp.uploadUserDocuments\('other','photo-\d+\.jpg','AQIDBA=='\)$", device.WaitFor("js> WebApp.uploadUserDocuments"));
-            Assert.False(Find<Grid>(device, "slBottom").IsVisible);
+            Assert.False(device.Find<Grid>("slBottom").IsVisible);
             device.Site("startKycWizard", "");
             device.Settle();
             device.Send("tap btnUpload");
@@ -226,7 +224,7 @@ namespace AlviNo.Tests
             device.Settle();
             device.Send("tap btnCancel");
             device.Settle();
-            Assert.False(Find<Grid>(device, "slBottom").IsVisible);
+            Assert.False(device.Find<Grid>("slBottom").IsVisible);
         }
 
         [Fact]
@@ -279,8 +277,8 @@ namespace AlviNo.Tests
             using var device = Boot();
             device.Site("setSafeAreaColor", "#11AA33");
             device.Settle();
-            Assert.Equal(Color.FromHex("#11aa33"), Find<Grid>(device, "gridBack").BackgroundColor);
-            Assert.Equal(Color.FromHex("#11aa33"), Find<HybridWebView>(device, "webViewElement").BackgroundColor);
+            Assert.Equal(Color.FromHex("#11aa33"), device.Find<Grid>("gridBack").BackgroundColor);
+            Assert.Equal(Color.FromHex("#11aa33"), device.Find<HybridWebView>("webViewElement").BackgroundColor);
         }
 
         [Fact]
@@ -332,7 +330,7 @@ namespace AlviNo.Tests
         public void A17_SwipeRefresh_ReloadsOnlyOnALongDownwardSwipe()
         {
             using var device = Boot();
-            var listener = new MyOnTouchListener(Find<HybridWebView>(device, "webViewElement"));
+            var listener = new MyOnTouchListener(device.Find<HybridWebView>("webViewElement"));
             void Swipe(float to) => device.OnMain(() =>
                 listener.OnTouch(null, MotionEvent.Obtain(0, 0, MotionEventActions.Down, 0, 100, 0)) | listener.OnTouch(null, MotionEvent.Obtain(0, 0, MotionEventActions.Up, 0, to, 0)));
             Swipe(500);
@@ -382,7 +380,7 @@ namespace AlviNo.Tests
         {
             using var device = Boot();
             var page = (MainPage)device.OnMain(StandIn.Phone.Screen);
-            var webView = Find<HybridWebView>(device, "webViewElement");
+            var webView = device.Find<HybridWebView>("webViewElement");
             device.OnMain(() => page.ShareText("hello"));
             device.WaitFor("share Share Text hello");
             Assert.Equal(new byte[40000], MainPage.ConvertStreamToBytes(new MemoryStream(new byte[40000])));

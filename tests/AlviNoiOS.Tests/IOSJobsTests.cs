@@ -24,8 +24,6 @@ namespace AlviNo.Tests
             return device;
         }
 
-        static T Find<T>(Session device, string name) where T : Element => device.OnMain(() => StandIn.Phone.Screen().FindByName<T>(name));
-
         [Fact]
         public void I1_StartOnline_LoadsTheLaunchUrlAndAsksForTrackingUntilGranted()
         {
@@ -81,8 +79,8 @@ namespace AlviNo.Tests
             device.Site("setSafeAreaColor", "#223344");
             device.Site("startKycWizard", "");
             device.Settle();
-            Assert.Equal(Color.FromHex("#223344"), Find<Grid>(device, "gridBack").BackgroundColor);
-            Assert.True(Find<Grid>(device, "slBottom").IsVisible);
+            Assert.Equal(Color.FromHex("#223344"), device.Find<Grid>("gridBack").BackgroundColor);
+            Assert.True(device.Find<Grid>("slBottom").IsVisible);
             Assert.DoesNotContain(device.Settle(), l => l.Contains("setMobileAppVersion"));
         }
 
@@ -90,8 +88,8 @@ namespace AlviNo.Tests
         public void I4_LoadEvents_AreRaisedAndAFinishedPageTurnsBlack()
         {
             using var device = Boot();
-            var webView = Find<HybridWebView>(device, "webViewElement");
-            Assert.Equal(Color.FromHex("#000"), Find<Grid>(device, "gridBack").BackgroundColor);
+            var webView = device.Find<HybridWebView>("webViewElement");
+            Assert.Equal(Color.FromHex("#000"), device.Find<Grid>("gridBack").BackgroundColor);
             Assert.Equal(Color.FromHex("#000"), webView.BackgroundColor);
             int started = 0, failed = 0;
             device.OnMain(() => { webView.LoadingStart += (s, e) => started++; webView.LoadingFailed += (s, e) => failed++; return 0; });

@@ -10,6 +10,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Xamarin.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -110,6 +111,9 @@ namespace AlviNo.Tests
             });
             return result.Task.Wait(10000) ? result.Task.Result : throw new TimeoutException();
         }
+
+        /// <summary>The element of that x:Name on the current page.</summary>
+        public T Find<T>(string name) where T : Element => OnMain(() => StandIn.Phone.Screen().FindByName<T>(name));
 
         public void Site(string method, string data)
         {
