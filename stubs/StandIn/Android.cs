@@ -275,11 +275,7 @@ namespace Android.Webkit
         /// <summary>Runs later on the main thread and hands the result, as JSON, to the callback.</summary>
         public void EvaluateJavascript(string script, IValueCallback resultCallback)
         {
-            Phone.Post(() =>
-            {
-                string result = Engine.Evaluate(script);
-                resultCallback?.OnReceiveValue(new Java.Lang.String(result));
-            });
+            Engine.EvaluateLater(script, result => resultCallback?.OnReceiveValue(new Java.Lang.String(result)));
         }
     }
 }

@@ -122,6 +122,9 @@ namespace StandIn
             }
         }
 
+        /// <summary>Runs the app's script later on the main thread, as a phone's web view does, and hands on its JSON result.</summary>
+        public void EvaluateLater(string script, Action<string> done) => Phone.Post(() => done(Evaluate(script)));
+
         /// <summary>Runs a script that the app sends and gives its result as JSON ("null" for none), as Android does.</summary>
         public string Evaluate(string script)
         {

@@ -177,11 +177,7 @@ namespace WebKit
         /// <summary>Runs later on the main thread and hands the result to the handler.</summary>
         public void EvaluateJavaScript(string javascript, WKJavascriptEvaluationResult completionHandler)
         {
-            Phone.Post(() =>
-            {
-                string result = Engine.Evaluate(javascript);
-                completionHandler?.Invoke(new NSString(result), null);
-            });
+            Engine.EvaluateLater(javascript, result => completionHandler?.Invoke(new NSString(result), null));
         }
     }
 }
