@@ -183,11 +183,11 @@ namespace AlviNo
             }
         }
 
-        private void InvokeMethodFromWebsite(string method,string data)
+        private async void InvokeMethodFromWebsite(string method,string data)
         {
             try
             {
-                Device.InvokeOnMainThreadAsync(async () =>
+                await Device.InvokeOnMainThreadAsync(async () =>
                 {
                     string sguid = await Utils.GetGuid();
 
@@ -705,7 +705,7 @@ namespace AlviNo
             {
                 var streamImageSource = (StreamImageSource)source;
                 var cancellationToken = System.Threading.CancellationToken.None;
-                var imageStream = streamImageSource.Stream(cancellationToken).Result;
+                using (var imageStream = streamImageSource.Stream(cancellationToken).Result)
                 using (var memoryStream = new MemoryStream())
                 {
                     imageStream.CopyTo(memoryStream);
@@ -774,22 +774,25 @@ namespace AlviNo
                         return;
                     }
 
-                    file.GetStream();
+                    file.GetStream().Dispose();
                     
-                    imgID.Source = ImageSource.FromStream(() =>
-                    {
-                        return file.GetStream();
-                    });
-
+                    byte[] photo;
                     string simgContents = "";
 
 
                     using (var memoryStream = new MemoryStream())
                     {
-                        file.GetStream().CopyTo(memoryStream);
+                        using (var stream = file.GetStream())
+                            stream.CopyTo(memoryStream);
                         file.Dispose();
-                        simgContents = Convert.ToBase64String(memoryStream.ToArray());
+                        photo = memoryStream.ToArray();
+                        simgContents = Convert.ToBase64String(photo);
                     }
+
+                    imgID.Source = ImageSource.FromStream(() =>
+                    {
+                        return new MemoryStream(photo);
+                    });
 
                     string stypeofdoc = "other";
                     string sfilename = "photo-" + DateTime.Now.Ticks + ".jpg";

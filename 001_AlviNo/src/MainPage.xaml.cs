@@ -346,11 +346,11 @@ namespace AlviNo
             await RequestStoragePermissionAsync();
         }
 
-        void InvokeMethodFromWebsite(string method, string data)
+        async void InvokeMethodFromWebsite(string method, string data)
         {
             try
             {
-                _ = Device.InvokeOnMainThreadAsync(async () => {
+                await Device.InvokeOnMainThreadAsync(async () => {
 
                     string sguid = await Utils.GetGuid();
 
@@ -484,7 +484,7 @@ namespace AlviNo
 
                                 _ = Task.Run(async () =>
                                 {
-                                    MessagingCenter.Subscribe<object, string[]>(this, "AppStatus", (sender, arg) =>
+                                    MessagingCenter.Subscribe<object, string[]>(this, "AppStatus", (sender, arg) => Device.BeginInvokeOnMainThread(() =>
                                     {
                                         string sType = arg[0];
                                         if (Device.RuntimePlatform == "Android")
@@ -506,11 +506,11 @@ namespace AlviNo
                                                 this.webViewElement.EvaluateJavaScriptAsync("WebApp.newAppDownload('finished')");
                                             }
                                         }
-                                    });
+                                    }));
 
                                     if (Device.RuntimePlatform == "Android")
                                     {
-                                        this.webViewElement.EvaluateJavaScriptAsync("WebApp.newAppDownload('started')");
+                                        Device.BeginInvokeOnMainThread(() => this.webViewElement.EvaluateJavaScriptAsync("WebApp.newAppDownload('started')"));
                                     }
 
                                     string sPath = "";
@@ -771,6 +771,7 @@ namespace AlviNo
                         filename = pathsx[pathsx.Length - 1];
                     else
                         filename = "photo-" + DateTime.Now.Ticks.ToString() + ".jpg";
+                    filename = filename.Replace("\\", "\\\\").Replace("'", "\\'");
 
                     ImageSource im = ImageSource.FromStream(() => { var stream = file.GetStream(); return stream; });
 
@@ -817,8 +818,7 @@ namespace AlviNo
             try
             {
                 var _source = (StreamImageSource)source;
-                var _result = _source.Stream(CancellationToken.None).Result;
-
+                using (var _result = _source.Stream(CancellationToken.None).Result)
                 using (MemoryStream ms = new MemoryStream())
                 {
                     _result.CopyTo(ms);
@@ -879,17 +879,20 @@ namespace AlviNo
                         return;
                     }
 
-                    file.GetStream();
+                    file.GetStream().Dispose();
 
-                    imgID.Source = ImageSource.FromStream(() => { var stream = file.GetStream(); return stream; });
-
+                    byte[] photo;
                     string sBase64 = "";
                     using (var memoryStream1 = new MemoryStream())
                     {
-                        file.GetStream().CopyTo(memoryStream1);
+                        using (var stream = file.GetStream())
+                            stream.CopyTo(memoryStream1);
                         file.Dispose();
-                        sBase64 = System.Convert.ToBase64String(memoryStream1.ToArray());
+                        photo = memoryStream1.ToArray();
+                        sBase64 = System.Convert.ToBase64String(photo);
                     }
+
+                    imgID.Source = ImageSource.FromStream(() => { var stream = new MemoryStream(photo); return stream; });
 
                     string docType = "other";
                     string filename = "photo-" + DateTime.Now.Ticks.ToString() + ".jpg";
@@ -936,9 +939,7 @@ namespace AlviNo
             if (status != PermissionStatus.Granted)
             {
                 var requestStatus = await Permissions.RequestAsync<Permissions.Camera>();
-                if(requestStatus == PermissionStatus.Granted)
-                    return true;
-                else
+                if(requestStatus != PermissionStatus.Granted)
                 {
                     return false;
                 }

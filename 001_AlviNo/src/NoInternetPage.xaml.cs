@@ -66,22 +66,21 @@ namespace AlviNo
         }
 
         /// <summary>
-        /// Only the first connectivity change is acted on: the static flag is cleared before the
-        /// access check, so a change without internet still consumes it and later changes are
-        /// ignored.
+        /// Only the first change to internet access is acted on: the static flag is cleared then,
+        /// so a change without internet leaves it for a later one.
         /// </summary>
         async void Connectivity_ConnectivityChanged(object sender, ConnectivityChangedEventArgs e)
         {
             if (!clsFirstTime.isFirstTime)
                 return;
 
-            clsFirstTime.isFirstTime = false;
-
             var access = e.NetworkAccess;
             var profiles = e.ConnectionProfiles;
 
             if (e.NetworkAccess == NetworkAccess.Internet)
             {
+                clsFirstTime.isFirstTime = false;
+
                 // Navigation is reset to the root before the main page is pushed modally.
                 await Navigation.PopToRootAsync();
                 await Navigation.PushModalAsync(new IOSMainPage(), true);

@@ -28,8 +28,8 @@ namespace Xamarin.Essentials
             Phone.Booting += () => ConnectivityChanged = null;
         }
 
-        public static NetworkAccess NetworkAccess => Phone.Online ? NetworkAccess.Internet : NetworkAccess.None;
-        public static IEnumerable<ConnectionProfile> ConnectionProfiles => Phone.Online ? new[] { ConnectionProfile.WiFi } : new ConnectionProfile[0];
+        public static NetworkAccess NetworkAccess => Phone.Online ? NetworkAccess.Internet : Phone.Local ? NetworkAccess.Local : NetworkAccess.None;
+        public static IEnumerable<ConnectionProfile> ConnectionProfiles => Phone.Online || Phone.Local ? new[] { ConnectionProfile.WiFi } : new ConnectionProfile[0];
         public static event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
 
         internal static void Changed() => ConnectivityChanged?.Invoke(null, new ConnectivityChangedEventArgs());

@@ -42,6 +42,8 @@ namespace StandIn
         public static Assembly Head;
         public static string Home;
         public static bool Online;
+        /// <summary>Joined a network that has no internet access (`net local`).</summary>
+        public static bool Local;
         public static bool HasCamera, HasFingerprint;
         public static List<InstalledApp> Apps;
         public static Dictionary<string, string> Hosts;
@@ -67,6 +69,7 @@ namespace StandIn
             Home = Setting("DEVICE_HOME") ?? Directory.CreateTempSubdirectory("device-").FullName;
             Directory.CreateDirectory(Home);
             Online = Setting("DEVICE_NETWORK") != "off";
+            Local = false;
             HasCamera = Setting("DEVICE_CAMERA") != "none";
             HasFingerprint = Setting("DEVICE_FINGERPRINT") != "none";
             Hosts = (Setting("DEVICE_HOSTS") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
@@ -207,12 +210,11 @@ namespace StandIn
                         refresh.IsRefreshing = true;
                     break;
                 case "net":
-                    bool online = rest == "on";
-                    if (online != Online)
-                    {
-                        Online = online;
+                    var access = Xamarin.Essentials.Connectivity.NetworkAccess;
+                    Online = rest == "on";
+                    Local = rest == "local";
+                    if (Xamarin.Essentials.Connectivity.NetworkAccess != access)
                         Xamarin.Essentials.Connectivity.Changed();
-                    }
                     break;
                 case "quit":
                     Quit();

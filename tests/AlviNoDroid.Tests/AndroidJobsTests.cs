@@ -177,14 +177,14 @@ namespace AlviNo.Tests
             device.Site("scanBetslipCode", "");
             device.WaitFor("? Allow the app the Camera permission");
             device.Send("y");
+            device.WaitFor("? Allow the app the StorageWrite permission");
+            device.Send("y");
             device.WaitFor("? What does the camera see");
             device.Send(@"a'b\c");
             device.WaitFor(@"js> WebApp.checkBetslipCode('a\'b\\c')");
             device.Settle();
             Assert.IsType<MainPage>(device.OnMain(StandIn.Phone.Screen));
             device.Site("scanBetslipCode", "");
-            device.WaitFor("? Allow the app the StorageWrite permission");
-            device.Send("y");
             device.WaitFor("? What does the camera see");
             device.Send("");
             device.WaitFor("alert Scanner: No barcode scanned!");
@@ -208,6 +208,8 @@ namespace AlviNo.Tests
             device.Send("tap btnTakePicture");
             device.WaitFor("? Allow the app the Camera permission");
             device.Send("y");
+            device.WaitFor("? Allow the app the StorageWrite permission");
+            device.Send("y");
             device.WaitFor("? Take a picture");
             device.Send(picture);
             Assert.Matches(@"^js> WebApp.uploadUserDocuments\('other','photo-\d+\.jpg','AQIDBA=='\)$", device.WaitFor("js> WebApp.uploadUserDocuments"));
@@ -215,8 +217,6 @@ namespace AlviNo.Tests
             device.Site("startKycWizard", "");
             device.Settle();
             device.Send("tap btnUpload");
-            device.WaitFor("? Allow the app the StorageWrite permission");
-            device.Send("y");
             device.WaitFor("? Pick a picture");
             device.Send(picture);
             device.WaitFor("js> WebApp.uploadUserDocuments('other','pic.jpg','AQIDBA==')");

@@ -48,7 +48,7 @@ namespace AlviNo.Tests
             device.Send("n");
             Assert.EndsWith("/Resources/nointernet.html", device.WaitFor("load file://"));
             Assert.IsType<NoInternetPage>(device.OnMain(StandIn.Phone.Screen));
-            device.Send("net on");
+            device.Send("net local", "net on");
             device.WaitFor(Launch);
             Assert.IsType<IOSMainPage>(device.OnMain(() => Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Single()));
         }
@@ -67,6 +67,8 @@ namespace AlviNo.Tests
             device.WaitFor("js> WebApp.loginFromApp(\"tok-1\")");
             device.Site("scanBetslipCode", "");
             device.WaitFor("? Allow the app the Camera permission");
+            device.Send("y");
+            device.WaitFor("? Allow the app the StorageWrite permission");
             device.Send("y");
             device.WaitFor("? What does the camera see");
             device.Send("a\"b");

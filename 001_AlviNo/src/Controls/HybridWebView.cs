@@ -85,7 +85,7 @@ namespace AlviNo.Controls
                 // Queued, not awaited: InvokeAction returns before the callback runs.
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    _action(method, data);
+                    _action?.Invoke(method, data);
                 });
             }
         }

@@ -47,7 +47,7 @@ namespace AlviNo.Droid.Renderers
             if (e.OldElement != null)
             {
                 Control.RemoveJavascriptInterface("jsBridge");
-                var hybridWebView = (HybridWebView)Element;
+                var hybridWebView = (HybridWebView)e.OldElement;
                 hybridWebView.Cleanup();
             }
             if (e.NewElement != null)
