@@ -65,8 +65,8 @@ namespace AlviNo
             var appbuild = AppInfo.PackageName;
 
 
-            sparam = "/api/launch/mobileapp" + "?p=" + System.Net.WebUtility.UrlEncode(platform.ToString()) + "&o=" + System.Net.WebUtility.UrlEncode(versionString.ToString());
-            sparam += "&v=" + currentVersionString + "&m=" + System.Net.WebUtility.UrlEncode(manufacturer.ToString()) + "&d=" + System.Net.WebUtility.UrlEncode(model.ToString()) + "&i=" + System.Net.WebUtility.UrlEncode(idiom.ToString());
+            sparam = "/api/launch/mobileapp" + "?p=" + System.Net.WebUtility.UrlEncode(platform.ToString()) + "&o=" + System.Net.WebUtility.UrlEncode(versionString);
+            sparam += "&v=" + currentVersionString + "&m=" + System.Net.WebUtility.UrlEncode(manufacturer) + "&d=" + System.Net.WebUtility.UrlEncode(model) + "&i=" + System.Net.WebUtility.UrlEncode(idiom.ToString());
 
             webViewElement.Source = glbURI + sparam;
             webViewElement.Uri = glbURI + sparam;
@@ -218,7 +218,7 @@ namespace AlviNo
                     else if (method.ToLower() == "openapp")
                     {
                         string ssresult = (await OpenApp(data)).ToString();
-                        if (ssresult.ToString().ToLower() == "false")
+                        if (ssresult.ToLower() == "false")
                         {
                             string[] sparam2 = data.Split(':');
 
@@ -381,7 +381,7 @@ namespace AlviNo
                     else if (method.ToLower() == "openapp")
                     {
                         string ssresult = (await OpenApp(data)).ToString();
-                        if (ssresult.ToString().ToLower() == "false")
+                        if (ssresult.ToLower() == "false")
                         {
                             string[] sparam2 = data.Split(':');
 
@@ -565,7 +565,7 @@ namespace AlviNo
                     }
                     else if(sapp.IndexOf("skash:") >= 0)
                     {
-                        sapp = System.Net.WebUtility.UrlDecode(sapp.ToString());
+                        sapp = System.Net.WebUtility.UrlDecode(sapp);
                         sapp = sapp.Replace("skash://", "skashpay://");
                     }
                     await Launcher.OpenAsync(sapp);

@@ -128,8 +128,8 @@ namespace AlviNo
 
             var packageName = AppInfo.PackageName;
 
-            sparam = "/api/launch/mobileapp?p=" + WebUtility.UrlEncode(platform.ToString()) + "&o=" + WebUtility.UrlEncode(version.ToString());
-            sparam += "&v=" + currentVersionString + "&m=" + WebUtility.UrlEncode(manufacturer.ToString()) + "&d=" + WebUtility.UrlEncode(model.ToString()) + "&i=" + WebUtility.UrlEncode(idiom.ToString());
+            sparam = "/api/launch/mobileapp?p=" + WebUtility.UrlEncode(platform.ToString()) + "&o=" + WebUtility.UrlEncode(version);
+            sparam += "&v=" + currentVersionString + "&m=" + WebUtility.UrlEncode(manufacturer) + "&d=" + WebUtility.UrlEncode(model) + "&i=" + WebUtility.UrlEncode(idiom.ToString());
 
             webViewElement.RegisterAction(InvokeMethodFromWebsite);
         }
@@ -187,7 +187,7 @@ namespace AlviNo
                 string filePath = Path.Combine(DependencyService.Get<IBaseUrl>()?.GetBaseUrl(), "nointernet.html");
                 webViewElement.Source = filePath;
 
-                this.BindingContext = (object)new MainPageVM(this.webViewElement);
+                this.BindingContext = new MainPageVM(this.webViewElement);
                 refreshViewID.IsEnabled = true;
 
                 Device.StartTimer(TimeSpan.FromSeconds(1), () =>
@@ -461,7 +461,7 @@ namespace AlviNo
                     }
                     else if (method.ToLower() == "sharebet")
                     {
-                        var Data = System.Text.Json.JsonSerializer.Deserialize<ShareBet>(data, (JsonSerializerOptions)null);
+                        var Data = System.Text.Json.JsonSerializer.Deserialize<ShareBet>(data);
                         string sUrl = glbURI + Data.url;
                         await this.ShareUri(sUrl, Data.title);
 
@@ -478,7 +478,7 @@ namespace AlviNo
                                 return;
                             if(await RequestStoragePermissionAsync())
                             {
-                                var obj = System.Text.Json.JsonSerializer.Deserialize<InstalledNewApp>(data, (JsonSerializerOptions)null);
+                                var obj = System.Text.Json.JsonSerializer.Deserialize<InstalledNewApp>(data);
 
                                 this.bOnlyOneTime = true;
 

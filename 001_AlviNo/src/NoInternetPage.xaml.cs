@@ -42,7 +42,7 @@ namespace AlviNo
 
                     if (status != PermissionStatus.Granted)
                     {
-                        await track.RequestAsync((Action<PermissionStatus>)((s) => HandleTracking(s)));
+                        await track.RequestAsync(s => HandleTracking(s));
                     }
                     else
                     {

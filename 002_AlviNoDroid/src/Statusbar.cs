@@ -19,8 +19,7 @@ namespace AlviNo.Droid
         public void SetStatusBarColor()
         {
 
-            int sdkInt = (int)Build.VERSION.SdkInt;
-            if (sdkInt >= 21)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.Window.SetStatusBarColor(Android.Graphics.Color.ParseColor("#041383"));
                 Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.Window.SetNavigationBarColor(Android.Graphics.Color.ParseColor("#000000"));

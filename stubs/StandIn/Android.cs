@@ -80,7 +80,7 @@ namespace Android.Net
 
 namespace Android.OS
 {
-    public enum BuildVersionCodes { Kitkat = 19, Tiramisu = 33 }
+    public enum BuildVersionCodes { Kitkat = 19, Lollipop = 21, Tiramisu = 33 }
 
     public static class Build
     {

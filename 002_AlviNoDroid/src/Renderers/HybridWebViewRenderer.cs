@@ -62,7 +62,7 @@ namespace AlviNo.Droid.Renderers
             }
             if (Control != null)
             {
-                if ((int)Android.OS.Build.VERSION.SdkInt >= (int)Android.OS.BuildVersionCodes.Kitkat)
+                if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Kitkat)
                 {
                     this.Control.SetLayerType(Android.Views.LayerType.Hardware, null);
                 }
