@@ -425,7 +425,7 @@ namespace AlviNo
 
         public async Task Scanner()
         {
-            var cameraStatus = await Permissions.CheckStatusAsync<Permissions.Camera>();
+            await Permissions.CheckStatusAsync<Permissions.Camera>();
             if (!CrossMedia.Current.IsCameraAvailable || !CrossMedia.Current.IsTakePhotoSupported)
             {
                 await DisplayAlert("No Camera", ":( No camera avaialble.", "OK");
@@ -671,8 +671,7 @@ namespace AlviNo
                     }
                     byte[] output = ImageSourceToByteArray(imgID.Source);
 
-                    string simgContents = "";
-                    simgContents = Convert.ToBase64String(output);
+                    string simgContents = Convert.ToBase64String(output);
 
                     string stypeofdoc = "other";
 

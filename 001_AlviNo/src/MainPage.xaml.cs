@@ -513,8 +513,7 @@ namespace AlviNo
                                         Device.BeginInvokeOnMainThread(() => this.webViewElement.EvaluateJavaScriptAsync("WebApp.newAppDownload('started')"));
                                     }
 
-                                    string sPath = "";
-                                    sPath = obj.url;
+                                    string sPath = obj.url;
                                     string sFilename = obj.title + obj.version + ".apk";
 
                                     DependencyService.Get<IdownloadFile>()?.StartDownloadFile(sPath, sFilename);
@@ -558,7 +557,7 @@ namespace AlviNo
             request.SetNotificationVisibility(Android.App.DownloadVisibility.VisibleNotifyCompleted);
             request.SetVisibleInDownloadsUi(true);
 
-            var downloadId = downloadManager.Enqueue(request);
+            downloadManager.Enqueue(request);
         }
 
 
@@ -588,7 +587,7 @@ namespace AlviNo
 
         public async Task Scanner()
         {
-            var cameraStatus = await Permissions.CheckStatusAsync<Permissions.Camera>();
+            await Permissions.CheckStatusAsync<Permissions.Camera>();
             if (!CrossMedia.Current.IsCameraAvailable || !CrossMedia.Current.IsTakePhotoSupported)
             {
                 await DisplayAlert("No Camera", ":( No camera avaialble.", "OK");
@@ -691,8 +690,7 @@ namespace AlviNo
             bool bret = true;
             try
             {
-                bool bcan = await Launcher.CanOpenAsync(sapp);
-                if (bcan)
+                if (await Launcher.CanOpenAsync(sapp))
                 {
                     if (sapp.IndexOf("viber://") >= 0)
                     {
@@ -773,7 +771,7 @@ namespace AlviNo
                         filename = "photo-" + DateTime.Now.Ticks.ToString() + ".jpg";
                     filename = filename.Replace("\\", "\\\\").Replace("'", "\\'");
 
-                    ImageSource im = ImageSource.FromStream(() => { var stream = file.GetStream(); return stream; });
+                    ImageSource im = ImageSource.FromStream(() => file.GetStream());
 
                     if (im != null)
                         imgID.Source = im;
@@ -781,8 +779,7 @@ namespace AlviNo
                     //Convert image to base64 string
                     byte[] imageAsBytes = ImageSourceToByteArray(imgID.Source);
 
-                    string sBase64 = "";
-                    sBase64 = System.Convert.ToBase64String(imageAsBytes);
+                    string sBase64 = System.Convert.ToBase64String(imageAsBytes);
 
                     string docType = "other";
 
@@ -851,7 +848,7 @@ namespace AlviNo
             {
                 try
                 {
-                    var cameraStatus = await Permissions.CheckStatusAsync<Permissions.Camera>();
+                    await Permissions.CheckStatusAsync<Permissions.Camera>();
                     if (!CrossMedia.Current.IsCameraAvailable || !CrossMedia.Current.IsTakePhotoSupported)
                     {
                         await DisplayAlert("No Camera", ":( No camera avaialble.", "OK");
@@ -892,7 +889,7 @@ namespace AlviNo
                         sBase64 = System.Convert.ToBase64String(photo);
                     }
 
-                    imgID.Source = ImageSource.FromStream(() => { var stream = new MemoryStream(photo); return stream; });
+                    imgID.Source = ImageSource.FromStream(() => new MemoryStream(photo));
 
                     string docType = "other";
                     string filename = "photo-" + DateTime.Now.Ticks.ToString() + ".jpg";

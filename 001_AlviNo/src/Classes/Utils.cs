@@ -53,8 +53,7 @@ namespace AlviNo.Classes
         /// </summary>
         public static byte[] GetBitmapFromCache(string fileName)
         {
-            byte[] ima = File.ReadAllBytes(fileName);
-            return ima;
+            return File.ReadAllBytes(fileName);
         }
 
         /// <summary>

@@ -148,9 +148,7 @@ namespace AlviNo.Droid.Renderers
         }
         private void AddJavaScript(Android.Webkit.WebView view)
         {
-            String js2 = "function MyTest(msg) {alert(msg);}";
-
-            js2 = "window.MobileApp = ";
+            String js2 = "window.MobileApp = ";
             js2 += " {invokeMethodFromJavascript: function (methodName, methodData) {InvokeMethodFromJavascript(methodName, methodData);}  ";
             js2 += " };";
             view.EvaluateJavascript(js2, null);
