@@ -155,8 +155,8 @@ namespace AlviNo
 
         private void Connectivity_ConnectivityChanged(object sender, ConnectivityChangedEventArgs e)
         {
-            var name = e.NetworkAccess;
-            var type = e.ConnectionProfiles;
+            var access = e.NetworkAccess;
+            var profiles = e.ConnectionProfiles;
             ShowNoInternetScreen();
         }
 
@@ -220,11 +220,11 @@ namespace AlviNo
                         string ssresult = (await OpenApp(data)).ToString();
                         if (ssresult.ToLower() == "false")
                         {
-                            string[] sparam2 = data.Split(':');
+                            string[] uriParts = data.Split(':');
 
-                            string ssparam = "notFound"; //"Not installed";
+                            string snotfound = "notFound"; //"Not installed";
 
-                            webViewElement.InjectJavascript("WebApp.openAppError(" + System.Text.Json.JsonSerializer.Serialize(sparam2[0]) + ",'" + ssparam + "')");
+                            webViewElement.InjectJavascript("WebApp.openAppError(" + System.Text.Json.JsonSerializer.Serialize(uriParts[0]) + ",'" + snotfound + "')");
 
                         }
                         else
@@ -383,11 +383,11 @@ namespace AlviNo
                         string ssresult = (await OpenApp(data)).ToString();
                         if (ssresult.ToLower() == "false")
                         {
-                            string[] sparam2 = data.Split(':');
+                            string[] uriParts = data.Split(':');
 
-                            string ssparam = "notFound"; //"Not installed";
+                            string snotfound = "notFound"; //"Not installed";
 
-                            webViewElement.InjectJavascript("WebApp.openAppError(" + System.Text.Json.JsonSerializer.Serialize(sparam2[0]) + ",'" + ssparam + "')");
+                            webViewElement.InjectJavascript("WebApp.openAppError(" + System.Text.Json.JsonSerializer.Serialize(uriParts[0]) + ",'" + snotfound + "')");
 
                         }
                     }

@@ -388,16 +388,16 @@ namespace AlviNo
                     {
                         if (!await this.OpenApp(data))
                         {
-                            var corp = data.Split(':');
+                            var uriParts = data.Split(':');
                             string snotfound = "notFound";
                             if (Device.RuntimePlatform == "iOS")
                             {
-                                string sCommand = "WebApp.openAppError('" + corp[0] + "'" + ",'" + snotfound + "')";
+                                string sCommand = "WebApp.openAppError('" + uriParts[0] + "'" + ",'" + snotfound + "')";
                                 this.webViewElement.InjectJavascript(sCommand);
                             }
                             else
                             {
-                                string sCommand = "WebApp.openAppError('" + corp[0] + "'" + ",'" + snotfound + "')";
+                                string sCommand = "WebApp.openAppError('" + uriParts[0] + "'" + ",'" + snotfound + "')";
                                 await this.webViewElement.EvaluateJavaScriptAsync(sCommand);
                             }
                         }
@@ -455,15 +455,15 @@ namespace AlviNo
                             return;
                         sglbSetAutoSleepMode = data.ToLower();
 
-                        var keepScrenOn = DependencyService.Get<IKeepScreenOn>();
-                        keepScrenOn?.keepScreenOn(bKeepScreenOn);
+                        var keepScreenOn = DependencyService.Get<IKeepScreenOn>();
+                        keepScreenOn?.keepScreenOn(bKeepScreenOn);
 
                     }
                     else if (method.ToLower() == "sharebet")
                     {
-                        var Data = System.Text.Json.JsonSerializer.Deserialize<ShareBet>(data);
-                        string sUrl = glbURI + Data.url;
-                        await this.ShareUri(sUrl, Data.title);
+                        var shareBet = System.Text.Json.JsonSerializer.Deserialize<ShareBet>(data);
+                        string sUrl = glbURI + shareBet.url;
+                        await this.ShareUri(sUrl, shareBet.title);
 
                     }
                     else if (method.ToLower() == "setsafeareacolor")
@@ -764,9 +764,9 @@ namespace AlviNo
                         (sender as Button).IsEnabled = true;
                         return;
                     }
-                    string[] pathsx = file.Path.Split('/');
-                    if (pathsx.Length > 0)
-                        filename = pathsx[pathsx.Length - 1];
+                    string[] pathParts = file.Path.Split('/');
+                    if (pathParts.Length > 0)
+                        filename = pathParts[pathParts.Length - 1];
                     else
                         filename = "photo-" + DateTime.Now.Ticks.ToString() + ".jpg";
                     filename = filename.Replace("\\", "\\\\").Replace("'", "\\'");
@@ -814,11 +814,11 @@ namespace AlviNo
             byte[] readBytes = new byte[0];
             try
             {
-                var _source = (StreamImageSource)source;
-                using (var _result = _source.Stream(CancellationToken.None).Result)
+                var streamImageSource = (StreamImageSource)source;
+                using (var imageStream = streamImageSource.Stream(CancellationToken.None).Result)
                 using (MemoryStream ms = new MemoryStream())
                 {
-                    _result.CopyTo(ms);
+                    imageStream.CopyTo(ms);
                     readBytes = ms.ToArray();
                 }
             }catch (Exception ex)
@@ -880,12 +880,12 @@ namespace AlviNo
 
                     byte[] photo;
                     string sBase64 = "";
-                    using (var memoryStream1 = new MemoryStream())
+                    using (var memoryStream = new MemoryStream())
                     {
                         using (var stream = file.GetStream())
-                            stream.CopyTo(memoryStream1);
+                            stream.CopyTo(memoryStream);
                         file.Dispose();
-                        photo = memoryStream1.ToArray();
+                        photo = memoryStream.ToArray();
                         sBase64 = System.Convert.ToBase64String(photo);
                     }
 
@@ -942,8 +942,8 @@ namespace AlviNo
                 }
             }
 
-            var statusg = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
-            if (statusg != PermissionStatus.Granted)
+            var storageStatus = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
+            if (storageStatus != PermissionStatus.Granted)
             {
                 var requestStatus = await Permissions.RequestAsync<Permissions.StorageWrite>();
                 if (requestStatus == PermissionStatus.Granted)

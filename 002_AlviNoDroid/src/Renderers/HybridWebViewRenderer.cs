@@ -121,7 +121,7 @@ namespace AlviNo.Droid.Renderers
                 float diff = newY - oldY;
                 if (diff > 500)
                 {
-                    //If new Y cordinator greater than oldY then Refresh page.
+                    //If new Y coordinate greater than oldY then Refresh page.
                     myWebView.Reload();
                 }
                 //if we return true then event is not passed to web view.
@@ -148,10 +148,10 @@ namespace AlviNo.Droid.Renderers
         }
         private void AddJavaScript(Android.Webkit.WebView view)
         {
-            String js2 = "window.MobileApp = ";
-            js2 += " {invokeMethodFromJavascript: function (methodName, methodData) {InvokeMethodFromJavascript(methodName, methodData);}  ";
-            js2 += " };";
-            view.EvaluateJavascript(js2, null);
+            String js = "window.MobileApp = ";
+            js += " {invokeMethodFromJavascript: function (methodName, methodData) {InvokeMethodFromJavascript(methodName, methodData);}  ";
+            js += " };";
+            view.EvaluateJavascript(js, null);
             view.EvaluateJavascript(_javascript, null);
         }
     }
