@@ -80,13 +80,13 @@ namespace AlviNo
         {
             try
             {
-                // Step 1: Check the current authorization status using the AppTrackingTransparencyService
+                // Check the current authorization status using the AppTrackingTransparencyService
                 var appTrackingTransparencyService = DependencyService.Get<IAppTrackingTransparencyService>();
                 var status = await appTrackingTransparencyService.CheckStatusAsync();
 
                 if (status != PermissionStatus.Granted)
                 {
-                    // Step 3: Display a custom prompt to the user (if necessary) and request authorization
+                    // Display a custom prompt to the user (if necessary) and request authorization
                     await appTrackingTransparencyService.RequestAsync(async (s) => {
                         // The authorization state could be returned in the callback, so let's handle that
                         HandleTracking(s);
